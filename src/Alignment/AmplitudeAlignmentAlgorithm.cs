@@ -1,0 +1,17 @@
+namespace Keysight.PhysicsJson.Alignment
+{
+	using System;
+	using JsonNet;
+	using Agilent.SAPhysics.Alignment;
+
+	/// <summary>
+	/// Uses the alignment behaviour of the base class unchanged.
+	/// </summary>
+	internal class AmplitudeAlignmentAlgorithm : AlignmentAlgorithm
+	{
+		public AmplitudeAlignmentAlgorithm(Guid id, PhysicsJsonServer server) :
+			base(id, server)
+		{
+		}
+	}
+}
