@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using JsonNet = JsonNet;
 using System;
 using Agilent.SAPhysics;
 using Agilent.SAPhysics.HWCapability;
