@@ -21,7 +21,6 @@ using Agilent.SAPhysics.PowerRanging;
 using Agilent.SAPhysics.ResourceLock;
 using Agilent.SAPhysics.SteppedBuckets;
 using Agilent.SAPhysics.VersionInformation;
-using Keysight.PhysicsJson;
 using Keysight.SAPhysics.SweptBuckets;
 using PhysicsServer;
 using Xunit;

@@ -1,7 +1,6 @@
 // Stand-in for the private Json.NET fork named JsonNet: the types and members that src/ uses,
 // handing the work on to the NuGet packages Newtonsoft.Json and Newtonsoft.Json.Bson.
 using System;
-using System.ComponentModel;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
@@ -122,7 +121,7 @@ namespace JsonNet.Serialization
         protected override JsonContract CreateContract(Type objectType)
         {
             JsonContract contract = base.CreateContract(objectType);
-            if (contract is JsonStringContract && TypeDescriptor.GetConverter(objectType).CanConvertFrom(typeof(string)))
+            if (contract is JsonStringContract && !typeof(Type).IsAssignableFrom(objectType))
             {
                 return CreateObjectContract(objectType);
             }
