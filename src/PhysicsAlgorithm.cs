@@ -88,7 +88,11 @@ namespace Keysight.PhysicsJson
                 if (BaseCompleteSubscribers.ContainsKey(guid))
                 {
                     List<BaseCompleteEventHandler> queue = BaseCompleteSubscribers[guid] as List<BaseCompleteEventHandler>;
-                    queue.RemoveAt(queue.LastIndexOf(d));
+                    int index = queue.LastIndexOf(d);
+                    if (index >= 0)
+                    {
+                        queue.RemoveAt(index);
+                    }
                     if (queue.Count == 0)
                     {
                         BaseCompleteSubscribers.Remove(guid);
@@ -172,7 +176,11 @@ namespace Keysight.PhysicsJson
                 if (AbortCompleteSubscribers.ContainsKey(guid))
                 {
                     List<AbortCompleteEventHandler> queue = AbortCompleteSubscribers[guid] as List<AbortCompleteEventHandler>;
-                    queue.RemoveAt(queue.LastIndexOf(d));
+                    int index = queue.LastIndexOf(d);
+                    if (index >= 0)
+                    {
+                        queue.RemoveAt(index);
+                    }
                     if (queue.Count == 0)
                     {
                         AbortCompleteSubscribers.Remove(guid);

@@ -162,6 +162,12 @@ namespace Keysight.PhysicsJson.Tests
             Assert.False(rfBurst.AlignmentRequired(new Stamp()));
         }
 
+        static IEnumerable<MethodInfo> AddMethods(IPhysicsAlgorithm proxy)
+        {
+            return proxy.GetType().GetInterfaces().SelectMany(i => i.GetMethods())
+                .Where(m => m.Name.StartsWith("Add") && m.GetParameters()[1].ParameterType == typeof(Guid));
+        }
+
         [Fact]
         public void Schedule_EveryRoutinesEventsReachTheHandlersAddedThroughItsInterface()
         {
@@ -171,8 +177,7 @@ namespace Keysight.PhysicsJson.Tests
             {
                 Recorder recorder = new Recorder();
                 List<string> expected = new List<string>();
-                foreach (MethodInfo add in proxy.GetType().GetInterfaces().SelectMany(i => i.GetMethods())
-                    .Where(m => m.Name.StartsWith("Add") && m.GetParameters()[1].ParameterType == typeof(Guid)))
+                foreach (MethodInfo add in AddMethods(proxy))
                 {
                     string eventName = add.Name.Substring(3).Replace("EventHandler", "").Replace("Handler", "");
                     add.Invoke(proxy, new object[] { recorder.For(eventName, add.GetParameters()[0].ParameterType), Guid.NewGuid() });
@@ -234,6 +239,23 @@ namespace Keysight.PhysicsJson.Tests
 
             Assert.True(keptCalled.Wait(5000));
             Assert.False(removedCalled);
+        }
+
+        [Fact]
+        public void Remove_OfAHandlerNotAddedUnderItsGuid_DoesNothing()
+        {
+            Recorder recorder = new Recorder();
+            foreach (IPhysicsAlgorithm proxy in s_eventsInterfaces.Keys.Select(m_client.InitializeAlgorithm)
+                .Append(m_client.InitializeAlignmentAlgorithm("Amplitude")))
+            {
+                foreach (MethodInfo add in AddMethods(proxy))
+                {
+                    Type delegateType = add.GetParameters()[0].ParameterType;
+                    Guid guid = Guid.NewGuid();
+                    add.Invoke(proxy, new object[] { recorder.For("added", delegateType), guid });
+                    add.DeclaringType.GetMethod("Remove" + add.Name.Substring(3)).Invoke(proxy, new object[] { recorder.For("other", delegateType), guid });
+                }
+            }
         }
 
         [Fact]

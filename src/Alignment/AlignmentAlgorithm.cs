@@ -281,7 +281,11 @@ namespace Keysight.PhysicsJson.Alignment
 					var list = this.CompleteSubscribers[guid];
 					// Only the last matching entry is removed. For example, adding d twice and
 					// removing once leaves one d.
-					list.RemoveAt(list.LastIndexOf(d));
+					int index = list.LastIndexOf(d);
+					if (index >= 0)
+					{
+						list.RemoveAt(index);
+					}
 					// A list that becomes empty is dropped, so the table holds only Guids with
 					// live subscribers.
 					if (list.Count == 0)
@@ -323,7 +327,11 @@ namespace Keysight.PhysicsJson.Alignment
 					var list = this.BeginSubscribers[guid];
 					// Only the last matching entry is removed, and an unknown Guid leaves the
 					// table untouched.
-					list.RemoveAt(list.LastIndexOf(d));
+					int index = list.LastIndexOf(d);
+					if (index >= 0)
+					{
+						list.RemoveAt(index);
+					}
 					if (list.Count == 0)
 					{
 						this.BeginSubscribers.Remove(guid);
@@ -360,7 +368,11 @@ namespace Keysight.PhysicsJson.Alignment
 					var list = this.EndSubscribers[guid];
 					// Only the last matching entry is removed, and an emptied list is dropped from
 					// the table.
-					list.RemoveAt(list.LastIndexOf(d));
+					int index = list.LastIndexOf(d);
+					if (index >= 0)
+					{
+						list.RemoveAt(index);
+					}
 					if (list.Count == 0)
 					{
 						this.EndSubscribers.Remove(guid);

@@ -117,9 +117,12 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 				{
 					var a = CompleteSubscribers[guid];
 					// Removes only the most recent registration of d, so a handler added twice
-					// stays subscribed once. d must be registered under guid, because LastIndexOf
-					// returns -1 when it is not found.
-					a.RemoveAt(a.LastIndexOf(d));
+					// stays subscribed once. A d that is not registered under guid is ignored.
+					int index = a.LastIndexOf(d);
+					if (index >= 0)
+					{
+						a.RemoveAt(index);
+					}
 					// Empty lists are dropped, so every key in the dictionary has at least one
 					// handler.
 					if (a.Count == 0) { CompleteSubscribers.Remove(guid); }
@@ -195,8 +198,12 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 				if (NewDataSubscribers.ContainsKey(guid))
 				{
 					var a = NewDataSubscribers[guid];
-					// Removes the latest matching registration only. d must be present under guid.
-					a.RemoveAt(a.LastIndexOf(d));
+					// Removes the latest matching registration only; a d not present under guid is ignored.
+					int index = a.LastIndexOf(d);
+					if (index >= 0)
+					{
+						a.RemoveAt(index);
+					}
 					if (a.Count == 0) { NewDataSubscribers.Remove(guid); }
 				}
 			}
@@ -269,8 +276,12 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 				if (TriggerSubscribers.ContainsKey(guid))
 				{
 					var a = TriggerSubscribers[guid];
-					// Removes the latest matching registration only. d must be present under guid.
-					a.RemoveAt(a.LastIndexOf(d));
+					// Removes the latest matching registration only; a d not present under guid is ignored.
+					int index = a.LastIndexOf(d);
+					if (index >= 0)
+					{
+						a.RemoveAt(index);
+					}
 					if (a.Count == 0) { TriggerSubscribers.Remove(guid); }
 				}
 			}
@@ -343,8 +354,12 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 				if (WaitForTriggerSubscribers.ContainsKey(guid))
 				{
 					var a = WaitForTriggerSubscribers[guid];
-					// Removes the latest matching registration only. d must be present under guid.
-					a.RemoveAt(a.LastIndexOf(d));
+					// Removes the latest matching registration only; a d not present under guid is ignored.
+					int index = a.LastIndexOf(d);
+					if (index >= 0)
+					{
+						a.RemoveAt(index);
+					}
 					if (a.Count == 0) { WaitForTriggerSubscribers.Remove(guid); }
 				}
 			}

@@ -119,7 +119,11 @@ namespace Keysight.PhysicsJson.VersionInformation
 					var list = this.CompleteSubscribers[guid];
 					// Removes the last occurrence of d only; the Guid's entry goes away once its
 					// list is empty.
-					list.RemoveAt(list.LastIndexOf(d));
+					int index = list.LastIndexOf(d);
+					if (index >= 0)
+					{
+						list.RemoveAt(index);
+					}
 					if (list.Count == 0)
 					{
 						this.CompleteSubscribers.Remove(guid);
