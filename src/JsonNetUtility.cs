@@ -38,15 +38,19 @@ namespace Keysight.PhysicsJson
 
         public static string JsonNetSerialize(object objTarget)
         {
-            JsonNetStringBuilder.Remove(0, JsonNetStringBuilder.Length);
+            //one builder serves every caller, so one thread at a time fills and reads it
+            lock (JsonNetStringBuilder)
+            {
+                JsonNetStringBuilder.Remove(0, JsonNetStringBuilder.Length);
 
-            using (var sw = new StringWriter(JsonNetStringBuilder))
-                using (var writer = new JsonTextWriter(sw))
-                {
-                    JsonNetSerializer.Serialize(writer, objTarget);
-                }
+                using (var sw = new StringWriter(JsonNetStringBuilder))
+                    using (var writer = new JsonTextWriter(sw))
+                    {
+                        JsonNetSerializer.Serialize(writer, objTarget);
+                    }
 
-            return JsonNetStringBuilder.ToString();
+                return JsonNetStringBuilder.ToString();
+            }
         }
         public static object JsonNetDeserialize(string str, Type type)
         {

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -44,6 +46,21 @@ namespace Keysight.PhysicsJson.Tests
             Assert.Contains("\"$type\":\"Keysight.PhysicsJson.Tests.Band, Keysight.PhysicsJson.Tests\"", json);
             Assert.DoesNotContain("LocalOnly", json);
             AssertSame(JsonNetUtility.JsonNetDeserialize(json, typeof(object)));
+        }
+
+        [Fact]
+        public void Json_FromSeveralThreadsAtOnce_EachGetsItsOwnText()
+        {
+            Band[] bands = Enumerable.Range(0, 8).Select(i => new Band { StartHz = i, Points = new int[500] }).ToArray();
+            string[] expected = bands.Select(JsonNetUtility.JsonNetSerialize).ToArray();
+
+            Task.WaitAll(Enumerable.Range(0, 4).Select(t => Task.Factory.StartNew(() =>
+            {
+                for (int i = 0; i < 500; i++)
+                {
+                    Assert.Equal(expected[i % 8], JsonNetUtility.JsonNetSerialize(bands[i % 8]));
+                }
+            }, TaskCreationOptions.LongRunning)).ToArray());
         }
 
         [Fact]
