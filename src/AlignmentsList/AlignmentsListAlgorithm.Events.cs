@@ -16,9 +16,11 @@ namespace Keysight.PhysicsJson.AlignmentsList
 
 		protected virtual void OnComplete(Guid handlerID, object outputs)
 		{
-			if (this.Complete != null)
+			// read once: the last subscriber may leave on another thread after the check
+			var complete = this.Complete;
+			if (complete != null)
 			{
-				Complete(this, outputs);
+				complete(this, outputs);
 			}
 		}
 
