@@ -271,7 +271,11 @@ namespace Keysight.PhysicsJson
 
         public void RegisterAlgorithm(Guid algorithmID, WaitCallback asyncRequestHandler)
         {
-            m_asyncHandlers.Add(algorithmID, asyncRequestHandler);
+            //the receive thread reads this table while algorithms register
+            lock (m_asyncHandlers)
+            {
+                m_asyncHandlers.Add(algorithmID, asyncRequestHandler);
+            }
          }
 
         public PhysicsJsonResponse MakeSyncRequest(PhysicsJsonRequest request)
@@ -279,12 +283,19 @@ namespace Keysight.PhysicsJson
             lock (m_syncRequestLock)
             {
                 m_syncRequestID = request.RequestID;
+                //a lost connection may have woken no one; that wake is not for this request
+                m_syncResetEvent.Reset();
                 MakeAsyncRequest(request);
                 m_syncResetEvent.WaitOne();
 
                 PhysicsJsonResponse retVal = m_syncResponse;
                 m_syncRequestID = Guid.Empty;
                 m_syncResponse = null;
+                //no response: the receive thread woke us when the connection was lost
+                if (retVal == null)
+                {
+                    throw new ServerConnectionException(new SocketException((int)SocketError.ConnectionReset));
+                }
                 return retVal;
             }
         }
@@ -417,8 +428,16 @@ namespace Keysight.PhysicsJson
                 //then the number of digits in the message number of bytes, 
                 m_socket.Receive(bytes1, 0, 1, SocketFlags.None);
                 int numDigits = Convert.ToInt32(Encoding.ASCII.GetString(bytes1, 0, 1));
-                //then the actual number of bytes
-                m_socket.Receive(bytes1, 0, numDigits, SocketFlags.None);
+                //then the actual number of bytes, whose digits may arrive in more than one segment
+                for (int nread = 0; nread < numDigits; )
+                {
+                    int n = m_socket.Receive(bytes1, nread, numDigits - nread, SocketFlags.None);
+                    if (n == 0)
+                    {
+                        throw new SocketException((int)SocketError.ConnectionReset);
+                    }
+                    nread += n;
+                }
                 int numBytes = Convert.ToInt32(Encoding.ASCII.GetString(bytes1, 0, numDigits));
 
                 int nrcv = 0;
@@ -437,7 +456,8 @@ namespace Keysight.PhysicsJson
             }
             catch (Exception ex)
             {
-                if (ex is SocketException || ex is NullReferenceException)
+                //a socket closed by DisconnectFromServer gives ObjectDisposedException
+                if (ex is SocketException || ex is NullReferenceException || ex is ObjectDisposedException)
                 {
                     throw new ServerConnectionException(ex);
                 }
@@ -463,7 +483,10 @@ namespace Keysight.PhysicsJson
             //however if these are async responses (i.e Algorithm_BaseComplete)
             //we find the registered callback with AlgorithmID
             WaitCallback asyncHandler;
-            m_asyncHandlers.TryGetValue(response.AlgorithmID, out asyncHandler);
+            lock (m_asyncHandlers)
+            {
+                m_asyncHandlers.TryGetValue(response.AlgorithmID, out asyncHandler);
+            }
             if (asyncHandler != null)
             {
                 ThreadPool.QueueUserWorkItem(asyncHandler, response);
@@ -472,6 +495,7 @@ namespace Keysight.PhysicsJson
 
         private void ReceiveResponses()
         {
+            Socket socket = m_socket;
             try
             {
                 while (true)
@@ -482,7 +506,13 @@ namespace Keysight.PhysicsJson
             }
             catch (ServerConnectionException)
             {
-                //probably app shutdown, ignore this exception
+                //DisconnectFromServer drops m_socket itself. A connection lost otherwise is dropped
+                //here, so that the next Send connects again, and a pending sync request is woken
+                if (socket != null && Interlocked.CompareExchange(ref m_socket, null, socket) == socket)
+                {
+                    socket.Close();
+                    m_syncResetEvent.Set();
+                }
             }
         }
 
