@@ -70,7 +70,7 @@ namespace Keysight.PhysicsJson
                 List<BaseCompleteEventHandler> handlerQueue = null;
                 if (BaseCompleteSubscribers.ContainsKey(guid))
                 {
-                    handlerQueue = BaseCompleteSubscribers[guid] as List<BaseCompleteEventHandler>;
+                    handlerQueue = BaseCompleteSubscribers[guid];
                 }
                 else
                 {
@@ -87,7 +87,7 @@ namespace Keysight.PhysicsJson
             {
                 if (BaseCompleteSubscribers.ContainsKey(guid))
                 {
-                    List<BaseCompleteEventHandler> queue = BaseCompleteSubscribers[guid] as List<BaseCompleteEventHandler>;
+                    List<BaseCompleteEventHandler> queue = BaseCompleteSubscribers[guid];
                     int index = queue.LastIndexOf(d);
                     if (index >= 0)
                     {
@@ -158,7 +158,7 @@ namespace Keysight.PhysicsJson
                 List<AbortCompleteEventHandler> handlerQueue = null;
                 if (AbortCompleteSubscribers.ContainsKey(guid))
                 {
-                    handlerQueue = AbortCompleteSubscribers[guid] as List<AbortCompleteEventHandler>;
+                    handlerQueue = AbortCompleteSubscribers[guid];
                 }
                 else
                 {
@@ -175,7 +175,7 @@ namespace Keysight.PhysicsJson
             {
                 if (AbortCompleteSubscribers.ContainsKey(guid))
                 {
-                    List<AbortCompleteEventHandler> queue = AbortCompleteSubscribers[guid] as List<AbortCompleteEventHandler>;
+                    List<AbortCompleteEventHandler> queue = AbortCompleteSubscribers[guid];
                     int index = queue.LastIndexOf(d);
                     if (index >= 0)
                     {

@@ -97,7 +97,7 @@ namespace Keysight.PhysicsJson
             }
 
             PhysicsJsonResponse msg = this.MakeSyncRequest(new PhysicsJsonRequest(Guid.Empty, "IdentifyAlgorithm", new object[] { algorithmType }));
-            Guid algorithmID = ((Guid)msg.AlgorithmID);
+            Guid algorithmID = msg.AlgorithmID;
 
             //INVALID ID
             if (algorithmID == Guid.Empty)
@@ -232,7 +232,7 @@ namespace Keysight.PhysicsJson
             }
 
             PhysicsJsonResponse msg = this.MakeSyncRequest(new PhysicsJsonRequest(Guid.Empty, "IdentifyAlgorithm", new object[] { alignmentType }));
-            Guid algorithmID = ((Guid)msg.AlgorithmID);
+            Guid algorithmID = msg.AlgorithmID;
 
             //INVALID ID
             if (algorithmID == Guid.Empty)
@@ -472,7 +472,7 @@ namespace Keysight.PhysicsJson
             //we can check if this is a sync request.
             if (m_syncRequestID != Guid.Empty)
             {
-                Guid responseID = (Guid)response.RequestID;
+                Guid responseID = response.RequestID;
                 if (responseID.Equals(m_syncRequestID))
                 {
                     this.m_syncResponse = response;

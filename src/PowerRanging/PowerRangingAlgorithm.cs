@@ -30,7 +30,7 @@ namespace Keysight.PhysicsJson.PowerRanging
 
         private void InitializeResponseHandler()
         {
-            m_responseHandlers.Add("Complete", (Action<Guid,object>)OnComplete);
+            m_responseHandlers.Add("Complete", OnComplete);
         }
 		
 		/// <summary>

@@ -36,8 +36,8 @@ namespace Keysight.PhysicsJson.ResourceLock
         {
             // Keys must match the reply names the server sends, or those replies reach no
             // subscriber.
-            m_responseHandlers.Add("Complete", (Action<Guid,object>)OnComplete);
-m_responseHandlers.Add("Polling", (Action<Guid,object>)OnPolling);
+            m_responseHandlers.Add("Complete", OnComplete);
+            m_responseHandlers.Add("Polling", OnPolling);
         }
 		
 		/// <summary>

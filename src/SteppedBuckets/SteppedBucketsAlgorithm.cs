@@ -41,10 +41,10 @@ namespace Keysight.PhysicsJson.SteppedBuckets
         {
             // The keys must match the reply names the server sends; a reply whose name has no
             // entry here reaches no subscriber.
-            m_responseHandlers.Add("Complete", (Action<Guid,object>)OnComplete);
-m_responseHandlers.Add("NewData", (Action<Guid,object>)OnNewData);
-m_responseHandlers.Add("Trigger", (Action<Guid,object>)OnTrigger);
-m_responseHandlers.Add("WaitForTrigger", (Action<Guid,object>)OnWaitForTrigger);
+            m_responseHandlers.Add("Complete", OnComplete);
+            m_responseHandlers.Add("NewData", OnNewData);
+            m_responseHandlers.Add("Trigger", OnTrigger);
+            m_responseHandlers.Add("WaitForTrigger", OnWaitForTrigger);
         }
 		
 		/// <summary>
