@@ -410,47 +410,47 @@ namespace Keysight.PhysicsJson
 
         private PhysicsJsonResponse ReceiveResponse()
         {
-            byte[] bytes0 = null;
+            byte[] messageInBytes = null;
 
-            byte[] bytes1 = new byte[BUFFER_SIZE];
+            byte[] buffer = new byte[BUFFER_SIZE];
 
             try
             {
                 //wait for octothorpe to delineate beginning of message
                 do
                 {
-                    if (m_socket.Receive(bytes1, 0, 1, SocketFlags.None) == 0)
+                    if (m_socket.Receive(buffer, 0, 1, SocketFlags.None) == 0)
                     {
                         throw new SocketException((int)SocketError.ConnectionReset);
                     }
-                } while (bytes1[0] != Encoding.ASCII.GetBytes("#")[0]);
+                } while (buffer[0] != Encoding.ASCII.GetBytes("#")[0]);
 
                 //then the number of digits in the message number of bytes, 
-                m_socket.Receive(bytes1, 0, 1, SocketFlags.None);
-                int numDigits = Convert.ToInt32(Encoding.ASCII.GetString(bytes1, 0, 1));
+                m_socket.Receive(buffer, 0, 1, SocketFlags.None);
+                int numDigits = Convert.ToInt32(Encoding.ASCII.GetString(buffer, 0, 1));
                 //then the actual number of bytes, whose digits may arrive in more than one segment
                 for (int nread = 0; nread < numDigits; )
                 {
-                    int n = m_socket.Receive(bytes1, nread, numDigits - nread, SocketFlags.None);
+                    int n = m_socket.Receive(buffer, nread, numDigits - nread, SocketFlags.None);
                     if (n == 0)
                     {
                         throw new SocketException((int)SocketError.ConnectionReset);
                     }
                     nread += n;
                 }
-                int numBytes = Convert.ToInt32(Encoding.ASCII.GetString(bytes1, 0, numDigits));
+                int numBytes = Convert.ToInt32(Encoding.ASCII.GetString(buffer, 0, numDigits));
 
                 int nrcv = 0;
                 int remainingBytes = numBytes;
-                bytes0 = new byte[numBytes];
+                messageInBytes = new byte[numBytes];
                 while (remainingBytes > 0)
                 {
-                    nrcv = m_socket.Receive(bytes1, 0, remainingBytes < BUFFER_SIZE ? remainingBytes : BUFFER_SIZE, SocketFlags.None);
+                    nrcv = m_socket.Receive(buffer, 0, remainingBytes < BUFFER_SIZE ? remainingBytes : BUFFER_SIZE, SocketFlags.None);
                     if (nrcv == 0)
                     {
                         throw new SocketException((int)SocketError.ConnectionReset);
                     }
-                    Array.Copy(bytes1, 0, bytes0, numBytes - remainingBytes, nrcv);
+                    Array.Copy(buffer, 0, messageInBytes, numBytes - remainingBytes, nrcv);
                     remainingBytes -= nrcv;
                 }
             }
@@ -463,7 +463,7 @@ namespace Keysight.PhysicsJson
                 }
                 throw ex;
             }
-            return (PhysicsJsonResponse)JsonNetUtility.BsonNetDeserialize(bytes0, typeof(PhysicsJsonResponse));
+            return (PhysicsJsonResponse)JsonNetUtility.BsonNetDeserialize(messageInBytes, typeof(PhysicsJsonResponse));
         }
 
         private void ProcessResponse(PhysicsJsonResponse response)

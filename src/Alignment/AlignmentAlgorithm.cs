@@ -42,16 +42,16 @@ namespace Keysight.PhysicsJson.Alignment
 
 				foreach (var keyValue in snapshot)
 				{
-					List<CompleteEventHandler> snapshot2 = null;
+					List<CompleteEventHandler> handlers = null;
 
 					lock (this.CompleteSubscribers)
 					{
 						// The inner list is copied under the lock because Add and Remove mutate
 						// these lists in place.
-						snapshot2 = new List<CompleteEventHandler>(keyValue.Value);
+						handlers = new List<CompleteEventHandler>(keyValue.Value);
 					}
 
-					foreach (CompleteEventHandler d in snapshot2)
+					foreach (CompleteEventHandler d in handlers)
 					{
 						// Outputs that are not EventArgs reach the handler as null.
 						d.Invoke(this, outputs as EventArgs);
@@ -97,14 +97,14 @@ namespace Keysight.PhysicsJson.Alignment
 
 				foreach (var keyValue in snapshot)
 				{
-					List<EventHandler> snapshot2 = null;
+					List<EventHandler> handlers = null;
 
 					lock (this.BeginSubscribers)
 					{
-						snapshot2 = new List<EventHandler>(keyValue.Value);
+						handlers = new List<EventHandler>(keyValue.Value);
 					}
 
-					foreach (EventHandler d in snapshot2)
+					foreach (EventHandler d in handlers)
 					{
 						d.Invoke(this, outputs as EventArgs);
 					}
@@ -149,14 +149,14 @@ namespace Keysight.PhysicsJson.Alignment
 
 				foreach (var keyValue in snapshot)
 				{
-					List<EventHandler> snapshot2 = null;
+					List<EventHandler> handlers = null;
 
 					lock (this.EndSubscribers)
 					{
-						snapshot2 = new List<EventHandler>(keyValue.Value);
+						handlers = new List<EventHandler>(keyValue.Value);
 					}
 
-					foreach (EventHandler d in snapshot2)
+					foreach (EventHandler d in handlers)
 					{
 						d.Invoke(this, outputs as EventArgs);
 					}

@@ -94,19 +94,19 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 		{
 			lock (CompleteSubscribers) 
 			{
-				List<CompleteEventHandler> obj;
+				List<CompleteEventHandler> handlers;
 				if (CompleteSubscribers.ContainsKey(guid))
 				{
-					obj = CompleteSubscribers[guid];
+					handlers = CompleteSubscribers[guid];
 				}
 				else
 				{
-					obj = new List<CompleteEventHandler>();
-					CompleteSubscribers.Add(guid, obj);
+					handlers = new List<CompleteEventHandler>();
+					CompleteSubscribers.Add(guid, handlers);
 				}
 				// The same delegate may be added more than once, and it is then invoked once per
 				// registration.
-				obj.Add(d);
+				handlers.Add(d);
 			}
 		}
 		public virtual void RemoveCompleteEventHandler(CompleteEventHandler d, Guid guid) 
@@ -115,17 +115,17 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 			{
 				if (CompleteSubscribers.ContainsKey(guid))
 				{
-					var a = CompleteSubscribers[guid];
+					var handlers = CompleteSubscribers[guid];
 					// Removes only the most recent registration of d, so a handler added twice
 					// stays subscribed once. A d that is not registered under guid is ignored.
-					int index = a.LastIndexOf(d);
+					int index = handlers.LastIndexOf(d);
 					if (index >= 0)
 					{
-						a.RemoveAt(index);
+						handlers.RemoveAt(index);
 					}
 					// Empty lists are dropped, so every key in the dictionary has at least one
 					// handler.
-					if (a.Count == 0) { CompleteSubscribers.Remove(guid); }
+					if (handlers.Count == 0) { CompleteSubscribers.Remove(guid); }
 				}
 			}
 		}
@@ -178,17 +178,17 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 		{
 			lock (NewDataSubscribers) 
 			{
-				List<NewDataEventHandler> obj;
+				List<NewDataEventHandler> handlers;
 				if (NewDataSubscribers.ContainsKey(guid))
 				{
-					obj = NewDataSubscribers[guid];
+					handlers = NewDataSubscribers[guid];
 				}
 				else
 				{
-					obj = new List<NewDataEventHandler>();
-					NewDataSubscribers.Add(guid, obj);
+					handlers = new List<NewDataEventHandler>();
+					NewDataSubscribers.Add(guid, handlers);
 				}
-				obj.Add(d);
+				handlers.Add(d);
 			}
 		}
 		public virtual void RemoveNewDataEventHandler(NewDataEventHandler d, Guid guid) 
@@ -197,14 +197,14 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 			{
 				if (NewDataSubscribers.ContainsKey(guid))
 				{
-					var a = NewDataSubscribers[guid];
+					var handlers = NewDataSubscribers[guid];
 					// Removes the latest matching registration only; a d not present under guid is ignored.
-					int index = a.LastIndexOf(d);
+					int index = handlers.LastIndexOf(d);
 					if (index >= 0)
 					{
-						a.RemoveAt(index);
+						handlers.RemoveAt(index);
 					}
-					if (a.Count == 0) { NewDataSubscribers.Remove(guid); }
+					if (handlers.Count == 0) { NewDataSubscribers.Remove(guid); }
 				}
 			}
 		}
@@ -256,17 +256,17 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 		{
 			lock (TriggerSubscribers) 
 			{
-				List<EventHandler> obj;
+				List<EventHandler> handlers;
 				if (TriggerSubscribers.ContainsKey(guid))
 				{
-					obj = TriggerSubscribers[guid];
+					handlers = TriggerSubscribers[guid];
 				}
 				else
 				{
-					obj = new List<EventHandler>();
-					TriggerSubscribers.Add(guid, obj);
+					handlers = new List<EventHandler>();
+					TriggerSubscribers.Add(guid, handlers);
 				}
-				obj.Add(d);
+				handlers.Add(d);
 			}
 		}
 		public virtual void RemoveTriggerEventHandler(EventHandler d, Guid guid) 
@@ -275,14 +275,14 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 			{
 				if (TriggerSubscribers.ContainsKey(guid))
 				{
-					var a = TriggerSubscribers[guid];
+					var handlers = TriggerSubscribers[guid];
 					// Removes the latest matching registration only; a d not present under guid is ignored.
-					int index = a.LastIndexOf(d);
+					int index = handlers.LastIndexOf(d);
 					if (index >= 0)
 					{
-						a.RemoveAt(index);
+						handlers.RemoveAt(index);
 					}
-					if (a.Count == 0) { TriggerSubscribers.Remove(guid); }
+					if (handlers.Count == 0) { TriggerSubscribers.Remove(guid); }
 				}
 			}
 		}
@@ -334,17 +334,17 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 		{
 			lock (WaitForTriggerSubscribers) 
 			{
-				List<WaitForTriggerEventHandler> obj;
+				List<WaitForTriggerEventHandler> handlers;
 				if (WaitForTriggerSubscribers.ContainsKey(guid))
 				{
-					obj = WaitForTriggerSubscribers[guid];
+					handlers = WaitForTriggerSubscribers[guid];
 				}
 				else
 				{
-					obj = new List<WaitForTriggerEventHandler>();
-					WaitForTriggerSubscribers.Add(guid, obj);
+					handlers = new List<WaitForTriggerEventHandler>();
+					WaitForTriggerSubscribers.Add(guid, handlers);
 				}
-				obj.Add(d);
+				handlers.Add(d);
 			}
 		}
 		public virtual void RemoveWaitForTriggerEventHandler(WaitForTriggerEventHandler d, Guid guid) 
@@ -353,14 +353,14 @@ namespace Keysight.PhysicsJson.PowerAcquisition
 			{
 				if (WaitForTriggerSubscribers.ContainsKey(guid))
 				{
-					var a = WaitForTriggerSubscribers[guid];
+					var handlers = WaitForTriggerSubscribers[guid];
 					// Removes the latest matching registration only; a d not present under guid is ignored.
-					int index = a.LastIndexOf(d);
+					int index = handlers.LastIndexOf(d);
 					if (index >= 0)
 					{
-						a.RemoveAt(index);
+						handlers.RemoveAt(index);
 					}
-					if (a.Count == 0) { WaitForTriggerSubscribers.Remove(guid); }
+					if (handlers.Count == 0) { WaitForTriggerSubscribers.Remove(guid); }
 				}
 			}
 		}

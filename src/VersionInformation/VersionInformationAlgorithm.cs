@@ -52,14 +52,14 @@ namespace Keysight.PhysicsJson.VersionInformation
 
 				foreach (var keyValue in snapshot)
 				{
-					List<CompleteHandler> snapshot2 = null;
+					List<CompleteHandler> handlers = null;
 
 					lock (this.CompleteSubscribers)
 					{
-						snapshot2 = new List<CompleteHandler>(keyValue.Value);
+						handlers = new List<CompleteHandler>(keyValue.Value);
 					}
 
-					foreach (CompleteHandler d in snapshot2)
+					foreach (CompleteHandler d in handlers)
 					{
 						// Outputs that are not EventArgs arrive as null.
 						d.Invoke(this, outputs as EventArgs);
