@@ -396,7 +396,7 @@ namespace Keysight.PhysicsJson
                     //we were trying to reconnect (it doesn't do it automatically if you call Connect() while the error is high)
                     //but without using the Connect method. As a result you might throw a NullPointerException if you modify that part.
                     DisconnectFromServer();
-                    if (ex.ErrorCode == 10053) 
+                    if (ex.ErrorCode == (int)SocketError.ConnectionAborted) 
                     {
                         Send(message);
                     }
