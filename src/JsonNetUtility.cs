@@ -57,8 +57,7 @@ namespace Keysight.PhysicsJson
             using (var sr = new StringReader(str))
                 using (var reader = new JsonTextReader(sr))
                 {
-                    object ret = JsonNetSerializer.Deserialize(reader, type);
-                    return ret;
+                    return JsonNetSerializer.Deserialize(reader, type);
                 }
         }
 

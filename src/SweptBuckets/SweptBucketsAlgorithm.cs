@@ -46,7 +46,7 @@ namespace Keysight.PhysicsJson.SweptBuckets
             // Guid.Empty marks a broadcast: every registered client gets the notification, not
             // only the one whose key equals the id.
             if (id == Guid.Empty) {
-                var subscribersCopy = new Dictionary<Guid, List<CompleteEventHandler>>();
+                Dictionary<Guid, List<CompleteEventHandler>> subscribersCopy;
                 lock (CompleteSubscribers) {
                     // Copies the client map under the lock so handlers run without holding it; a
                     // handler may then add or remove subscriptions without deadlocking or breaking
@@ -54,7 +54,7 @@ namespace Keysight.PhysicsJson.SweptBuckets
                     subscribersCopy = new Dictionary<Guid, List<CompleteEventHandler>>(CompleteSubscribers);
                 }
                 foreach (KeyValuePair<Guid, List<CompleteEventHandler>> kvp in subscribersCopy) {
-                    var handlers = new List<CompleteEventHandler>();
+                    List<CompleteEventHandler> handlers;
                     lock (CompleteSubscribers) {
                         // The inner list is still the live one and Add/Remove change it under the
                         // same lock, so it is copied under that lock before any handler runs.
@@ -139,12 +139,12 @@ namespace Keysight.PhysicsJson.SweptBuckets
         protected virtual void OnNewData(Guid id, object outputs)
         {
             if (id == Guid.Empty) {
-                var subscribersCopy = new Dictionary<Guid, List<NewDataEventHandler>>();
+                Dictionary<Guid, List<NewDataEventHandler>> subscribersCopy;
                 lock (NewDataSubscribers) {
                     subscribersCopy = new Dictionary<Guid, List<NewDataEventHandler>>(NewDataSubscribers);
                 }
                 foreach (KeyValuePair<Guid, List<NewDataEventHandler>> kvp in subscribersCopy) {
-                    var handlers = new List<NewDataEventHandler>();
+                    List<NewDataEventHandler> handlers;
                     lock (NewDataSubscribers) {
                         handlers = new List<NewDataEventHandler>(kvp.Value);
                     }
@@ -212,12 +212,12 @@ namespace Keysight.PhysicsJson.SweptBuckets
         protected virtual void OnTrigger(Guid id, object outputs)
         {
             if (id == Guid.Empty) {
-                var subscribersCopy = new Dictionary<Guid, List<EventHandler>>();
+                Dictionary<Guid, List<EventHandler>> subscribersCopy;
                 lock (TriggerSubscribers) {
                     subscribersCopy = new Dictionary<Guid, List<EventHandler>>(TriggerSubscribers);
                 }
                 foreach (KeyValuePair<Guid, List<EventHandler>> kvp in subscribersCopy) {
-                    var handlers = new List<EventHandler>();
+                    List<EventHandler> handlers;
                     lock (TriggerSubscribers) {
                         handlers = new List<EventHandler>(kvp.Value);
                     }
@@ -277,12 +277,12 @@ namespace Keysight.PhysicsJson.SweptBuckets
         protected virtual void OnWaitForTrigger(Guid id, object outputs)
         {
             if (id == Guid.Empty) {
-                var subscribersCopy = new Dictionary<Guid, List<WaitForTriggerEventHandler>>();
+                Dictionary<Guid, List<WaitForTriggerEventHandler>> subscribersCopy;
                 lock (WaitForTriggerSubscribers) {
                     subscribersCopy = new Dictionary<Guid, List<WaitForTriggerEventHandler>>(WaitForTriggerSubscribers);
                 }
                 foreach (KeyValuePair<Guid, List<WaitForTriggerEventHandler>> kvp in subscribersCopy) {
-                    var handlers = new List<WaitForTriggerEventHandler>();
+                    List<WaitForTriggerEventHandler> handlers;
                     lock (WaitForTriggerSubscribers) {
                         handlers = new List<WaitForTriggerEventHandler>(kvp.Value);
                     }
